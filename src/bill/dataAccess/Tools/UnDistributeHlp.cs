@@ -66,6 +66,7 @@ namespace bill.dataAccess.Tools
 					System.Data.DataRow dr0 = bd.BillTable.Rows[billrowidx];
 					System.Data.DataRow dr = bd.BillTable.NewRow();
 					dr["PageId"] = dr0["PageId"];
+					dr["OrderCode"] = dr0["OrderCode"];
 					dr["Code"] = dr0["Code"];
 					dr["BillName"] = tdr["Name"];
 					dr["Units"] = tdr["Units"];

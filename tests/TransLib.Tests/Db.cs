@@ -1,0 +1,53 @@
+using System;
+using System.Data;
+using System.IO;
+using Mono.Data.Sqlite;
+
+namespace TransLib.Tests
+{
+	/// <summary>
+	/// Lays a database down from a script in src/Schema, and reads it back, with SQLite directly.
+	/// </summary>
+	static class Db
+	{
+		public static string Lay(string schema, string rows)
+		{
+			string dir = AppDomain.CurrentDomain.BaseDirectory;
+			while (!Directory.Exists(Path.Combine(dir, "src/Schema")))
+				dir = Path.GetDirectoryName(dir);
+			string file = Path.GetTempFileName();
+			Exec(file, File.ReadAllText(Path.Combine(dir, "src/Schema/" + schema + ".sql")) + rows);
+			return file;
+		}
+
+		public static void Exec(string file, string sql)
+		{
+			using (SqliteConnection c = new SqliteConnection("Data Source=" + file))
+			{
+				c.Open();
+				using (SqliteCommand cmd = new SqliteCommand(sql, c))
+					cmd.ExecuteNonQuery();
+			}
+		}
+
+		/// <summary>
+		/// The first column of the result, its values joined with ",".
+		/// </summary>
+		public static string Values(string file, string sql)
+		{
+			DataRow[] rows = Query(file, sql).Select();
+			return string.Join(",", Array.ConvertAll(rows, r => r[0].ToString()));
+		}
+
+		public static DataTable Query(string file, string sql)
+		{
+			using (SqliteConnection c = new SqliteConnection("Data Source=" + file))
+			using (SqliteDataAdapter a = new SqliteDataAdapter(sql, c))
+			{
+				DataTable t = new DataTable();
+				a.Fill(t);
+				return t;
+			}
+		}
+	}
+}
