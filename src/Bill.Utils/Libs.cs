@@ -12,10 +12,12 @@ namespace Bill.Utils
 	{
 		/// <summary>
 		/// Compresses text with gzip and gives it as Base64, so it can be stored in a text column;
-		/// "" when it fails.
+		/// "" for empty text and when it fails.
 		/// </summary>
 		public static string do_ZipStr(string s)
 		{
+			if (string.IsNullOrEmpty(s))
+				return "";
 			try
 			{
 				MemoryStream ms = new MemoryStream();
