@@ -183,7 +183,7 @@ namespace TransLib
 						bd.XmlData = doc;
 						Bill.Common.Data.BillData.ConvertbNeedFx(bd);
 						doc =  bd.XmlData;
-						UpdatePrjRCJ(sysConn,prjid,billdataid,billdatacode,bd);
+						UpdatePrjRCJ(this.sysConn,prjid,billdataid,billdatacode,bd);
 						UpdatePrjBillData(prjid,billdataid,doc);
 					}
 					else
@@ -193,7 +193,7 @@ namespace TransLib
 						bd.XmlData = doc;
 						try
 						{
-							UpdatePrjRCJ(sysConn,prjid,billdataid,billdatacode,bd);
+							UpdatePrjRCJ(this.sysConn,prjid,billdataid,billdatacode,bd);
 						}
 						catch(System.Exception ex)
 						{
