@@ -203,6 +203,9 @@ namespace bill.dataAccess.Tools
 				{
 					if(tb.TableName == this._TablesName[i])
 					{
+						// The relations are gone, but their constraints stay and would keep the
+						// table from being removed.
+						tb.Constraints.Clear();
 						tb.Clear();
 						this.Tables.Remove(tb.TableName);
 						break;
@@ -251,10 +254,11 @@ namespace bill.dataAccess.Tools
 			//工程单价与单价工序的关系
 			System.Data.DataColumn col1 = this.TbPrjBill.Columns[FIELD_PRJBILLID];
 			// Adding a relation builds a unique constraint on the parent column. BillDataID must
-			// therefore be unique in prjBillData, and the pair of columns passed as parent must
-			// also be unique in BillData.
+			// therefore be unique in prjBillData, and BillId, the parent of the Bill_* relations
+			// below, must be unique in BillData.
 			System.Data.DataColumn col2 = this.TbBill.Columns[FIELD_PRJBILLID];
 			this.Relations.Add(RL_PRJBILL_BILL,col1,col2);
+			col2 = this.TbBill.Columns[FIELD_BILLID];
 
 			//工程单价与单价人材机的关系
 			System.Data.DataColumn col3 = this.TbBillRCJ.Columns[FIELD_PRJBILLID];
@@ -516,9 +520,7 @@ namespace bill.dataAccess.Tools
 				tdr["BillRCJPrice"] = dr["BillRCJPrice"];  
 				tdr["BillRCJAttrib"] = dr["BillRCJAttrib"];   
 				tdr["BillRCJbMajor"] = dr["BillRCJbMajor"];   
-				// The target column name contains a tab character followed by "YesNo", so this
-				// index only works if BillRCJ defines a column spelled exactly that way.
-				tdr["bZbrAdd\tYesNo"] = dr["bZbrAdd"];   
+				tdr["bZbrAdd"] = dr["bZbrAdd"];   
 				tdr["bFixedPrice"] = dr["bFixedPrice"];   
 				tdr["bZC"] = dr["bZC"];   
 				bd.BillRCJ.Rows.Add(tdr);
