@@ -18,24 +18,24 @@ namespace Bill.Common.Data
 
 		public BillData() : base("BillData")
 		{
-			_BillTable = AddTable(this, "Bill", "BillId:i,PageId:i,OrderCode:i,BillOriginId:i,Idx:i,BillIdx:i,Code,BillName,"
+			_BillTable = AddColumns(Tables.Add("Bill"), "BillId:i,PageId:i,OrderCode:i,BillOriginId:i,Idx:i,BillIdx:i,Code,BillName,"
 				+ "BillOriginName,FullBillName,BudgetNodeID,ParentID,IdxCode,Type:i,Units,Amount:d,ZbrAmount:d,Price:d,"
 				+ "GLF:d,LR:d,SJ:d,UFPrice:d,MarkUp:d,Total:d,Rules,bFx:b,bNeedFx:b,PrintFx:b,SGMethod,OriginCode,BillAttrib,"
 				+ "BillDescription,BillCharacter,BillWorkInfo,BillMRCJ,BillOriginMRCJ,MMatPrice:d,MMatAmount:d,bFixedPrice:b");
-			_PageTable = AddTable(this, "Page", "PageId:i,PageCode,PageSum:d,PageHeader,PageFooter,PageBillName,PageBillCode,"
+			_PageTable = AddColumns(Tables.Add("Page"), "PageId:i,PageCode,PageSum:d,PageHeader,PageFooter,PageBillName,PageBillCode,"
 				+ "PagePartName,bBidAdd:b");
-			_HeadTable = AddTable(this, "Head", "HeadID:i,HeadName,FontName,FontSize:i,Bold:b,Italic:b,Underline:b,FontColor,"
+			_HeadTable = AddColumns(Tables.Add("Head"), "HeadID:i,HeadName,FontName,FontSize:i,Bold:b,Italic:b,Underline:b,FontColor,"
 				+ "BackColor,Align:i");
-			_BillDataProperty = AddTable(this, "BillDataProperty", "BillFileName,BillCode,PageSize:i,IsDistributed:b,"
+			_BillDataProperty = AddColumns(Tables.Add("BillDataProperty"), "BillFileName,BillCode,PageSize:i,IsDistributed:b,"
 				+ "BillFileVersion:i,BillMemo");
-			_CharacterTable = AddTable(this, "Character", "BillId:i,CharacterId:i,CharacterName,CharacterValue");
-			_WorkInfoTable = AddTable(this, "WorkInfo", "BillId:i,WorkInfoID:i,WorkContent,WorkDescription");
-			_BillRCJ = AddTable(this, "BillRCJ", "BillId:i,BillRCJID:i,BillRCJCode,BillRCJName,BillRCJSpecName,BillRCJUnits,"
+			_CharacterTable = AddColumns(Tables.Add("Character"), "BillId:i,CharacterId:i,CharacterName,CharacterValue");
+			_WorkInfoTable = AddColumns(Tables.Add("WorkInfo"), "BillId:i,WorkInfoID:i,WorkContent,WorkDescription");
+			_BillRCJ = AddColumns(Tables.Add("BillRCJ"), "BillId:i,BillRCJID:i,BillRCJCode,BillRCJName,BillRCJSpecName,BillRCJUnits,"
 				+ "BillRCJAmount:d,BillRCJPrice:d,BillRCJFBType,BillRCJFBPerson,BillRCJZbrPrice:d,BillRCJZbrAmount:d,"
 				+ "BillRCJTotal:d,BasicListID:i,BillRCJAttrib,BillRCJbMajor:b,bZC:b,bZbrAdd:b,bFixedPrice:b");
-			_BillRCJZB = AddTable(this, "BillRCJZB", "BillId:i,BillRCJCode,BillRCJName,BillRCJSpecName,BillRCJUnits,"
+			_BillRCJZB = AddColumns(Tables.Add("BillRCJZB"), "BillId:i,BillRCJCode,BillRCJName,BillRCJSpecName,BillRCJUnits,"
 				+ "BillRCJAmount:d,BillRCJPrice:d,BillRCJTotal:d,BasicListID:i,BasicListFXID:i,BillRCJAttrib");
-			_MajorRCJTable = AddTable(this, "MajorRCJ", "BillId:i,MajorRCJInfoID:i,MajorRCJCode,MajorRCJName,"
+			_MajorRCJTable = AddColumns(Tables.Add("MajorRCJ"), "BillId:i,MajorRCJInfoID:i,MajorRCJCode,MajorRCJName,"
 				+ "MajorRCJDescription,MajorRCJUnits,MajorRCJFBType,MajorRCJFBPerson,Price:d,Amount:d,bFixedPrice:b,bDZCL:b,"
 				+ "MajorRCJAttrib,BasicListID:i");
 
@@ -50,12 +50,11 @@ namespace Bill.Common.Data
 		}
 
 		/// <summary>
-		/// Adds a table whose columns are listed as "name:type", type i (int), d (double), b (bool)
+		/// Adds to the table the columns listed as "name:type", type i (int), d (double), b (bool)
 		/// or none (string).
 		/// </summary>
-		internal static DataTable AddTable(DataSet ds, string name, string columns)
+		internal static DataTable AddColumns(DataTable t, string columns)
 		{
-			DataTable t = ds.Tables.Contains(name) ? ds.Tables[name] : ds.Tables.Add(name);
 			foreach (string c in columns.Split(','))
 			{
 				string[] p = c.Split(':');

@@ -23,7 +23,7 @@ namespace Bill.Common.Data
 			PrjTable t = new PrjTable(name);
 			Tables.Add(t);
 			if (columns != null)
-				BillData.AddTable(this, name, columns);
+				BillData.AddColumns(t, columns);
 			return t;
 		}
 
