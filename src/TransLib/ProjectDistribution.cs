@@ -80,7 +80,10 @@ namespace TransLib
 				if(SavePrjData(pd,FileName))
 					MessageBox.Show("成功生成招标文件");
 				else
+				{
 					MessageBox.Show("生成招标文件失败,请检查磁盘空间是否足够");
+					return false;
+				}
 				return true;
 			}
 			catch(Exception ex)
@@ -392,9 +395,11 @@ namespace TransLib
 			try
 			{
 				string n = dst + ".xml";
-				StreamWriter sw = new StreamWriter(n,false,Encoding.GetEncoding("GB2312"));
-				pd.WriteXml(sw,XmlWriteMode.WriteSchema);
-				sw.Close();
+				using(StreamWriter sw = new StreamWriter(n,false,Encoding.GetEncoding("GB2312")))
+				{
+					pd.WriteXml(sw,XmlWriteMode.WriteSchema);
+					sw.Close();
+				}
 				Bill.Utils.Libs.do_ZipBillA(n,dst,1);
 				File.Delete(n);
 				return true;

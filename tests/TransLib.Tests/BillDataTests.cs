@@ -42,6 +42,7 @@ namespace TransLib.Tests
 			Assert.Equal("分部分项工程|土建|满堂基础|基础模板|矩形梁|梁模板|", Docs.Column(result, "BillName", 1));
 			Assert.Equal("|||模||模|", Docs.Column(result, "BillAttrib", 1));
 			Assert.Equal("||1|2|3|4|", Docs.Column(result, "BillIdx", 1));
+			Assert.Empty(result.BillTable.Select("PageId<>1"));
 		}
 
 		[Fact]

@@ -42,6 +42,7 @@ namespace TransLib.Tests
 			dh.ClearDZCL();
 			Assert.Equal("2", Db.Values(file, "select PrjID from PrjRCJPrice"));
 			Assert.Equal("2", Db.Values(file, "select PrjID from PrjMajorRCJ"));
+			Assert.Equal(1, dh.ExecuteScalar("select count(*) from PrjRCJPrice"));
 		}
 
 		[Fact]

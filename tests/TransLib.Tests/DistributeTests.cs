@@ -12,7 +12,7 @@ namespace TransLib.Tests
 		const string Feature = "混凝土强度等级:C30; 混凝土拌和料要求:商品混凝土; 部位:基础底板及地梁";
 
 		// 土建 (A1): seven items tall enough to need a second page; the first three carry a priced,
-		// an unpriced and a provisional priced main material.
+		// an unpriced and a provisional priced main material (its name with an apostrophe).
 		static BillData Civil()
 		{
 			BillData bd = Docs.Bill(
@@ -30,7 +30,7 @@ namespace TransLib.Tests
 				Docs.Add(bd.CharacterTable, "BillId", id, "CharacterName", "特征", "CharacterValue", Feature);
 			Material(bd, 3, "商品砼C30", 410.0, false);
 			Material(bd, 4, "钢筋", 0.0, false);
-			Material(bd, 5, "进口石材", 5200.0, true);
+			Material(bd, 5, "进口石材2'", 5200.0, true);
 			return bd;
 		}
 
@@ -65,6 +65,8 @@ namespace TransLib.Tests
 			BillData other = Docs.Bill(new object[] { 1, "1", "", "分部分项工程" }, new object[] { 2, "2", "", "给排水" },
 				new object[] { 3, "m", "030801001001", "镀锌钢管" });
 			string file = Project(Libs.do_ZipStr(Civil().XmlData), other.XmlData);
+			Db.Exec(file, "insert into PrjRCJPrice(PrjID,PrjRCJPriceID,Name,SpecName,Units,Price,bFixedPrice,bDZCL)"
+				+ " values(2,1,'进口石材2''','','t',999,1,1);");
 
 			Assert.True(new ProjectDistribution { MDBFileName = file }.DistributeProject(1));
 
@@ -79,6 +81,7 @@ namespace TransLib.Tests
 			Assert.Equal(60, civil.BillTable.Rows.Count);
 			Assert.Empty(civil.BillTable.Select("BillAttrib='模'"));
 			Assert.Equal(3, civil.MajorRCJTable.Rows.Count);
+			Assert.Equal(5200.0, civil.MajorRCJTable.Select("BillId=5")[0]["Price"]);
 
 			BillData installation = Stored(file, 2);
 			Assert.True(installation.IsDistributed);
@@ -86,8 +89,8 @@ namespace TransLib.Tests
 
 			Assert.Equal("True", Db.Values(file, "select prjDistributed from prjs"));
 			Assert.Equal("True,True", Db.Values(file, "select IsDistributed from prjBillData"));
-			Assert.Equal("商品砼C30 A1 False,进口石材  True", Db.Values(file,
-				"select Name||' '||BillCode||' '||(case when bDZCL then 'True' else 'False' end) from PrjRCJPrice order by PrjRCJPriceID"));
+			Assert.Equal("商品砼C30 A1 False,进口石材2'  True", Db.Values(file, "select Name||' '||BillCode||' '||"
+				+ "(case when bDZCL then 'True' else 'False' end) from PrjRCJPrice where PrjID=1 order by PrjRCJPriceID"));
 			Assert.Equal("钢筋 A1.1", Db.Values(file, "select Name||' '||RowNum from PrjMajorRCJ"));
 		}
 
@@ -162,6 +165,13 @@ namespace TransLib.Tests
 			Assert.Equal(new string[] { "矩形柱", "", "", "要求分析:|暂定单价:|石材|12" },
 				Columns(new BillNodeEx(r[1], 20, 30)));
 			Assert.Equal("要求分析:|要求报价:|钢筋", Columns(new BillNodeEx(r[2], 20, 30))[3]);
+
+			BillNode root = new BillNodeEx(null, 20, 30);
+			root.AddSubNode(new BillNodeEx(r[1], 20, 30));
+			root.AddSubNode(new BillNodeEx(r[2], 20, 30));
+			BillData page = new BillData();
+			page.InitNewBill(30);
+			Assert.Equal(6, root.PutDataToPage(page.PageTable.Rows[0], 0, true));
 		}
 
 		[Fact]

@@ -66,6 +66,7 @@ namespace TransLib.Tests
 		{
 			string file = Project();
 			string xml = Path.GetTempFileName();
+			Db.Exec(file, "insert into PrjRCJPrice(PrjID,PrjRCJPriceID,BillCode,Name,Price,bDZCL,SrcAttrib) values(1,9,'','旧石材',80,1,'2.1');");
 
 			Assert.True(new ProjectDistribution { MDBFileName = file }.SavePrjXmlData(1, xml));
 

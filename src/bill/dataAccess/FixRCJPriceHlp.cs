@@ -27,7 +27,7 @@ namespace bill.dataAccess
 			m_bd = Abd;
 		}
 
-		private static string EscapeFilter(object value)
+		internal static string EscapeFilter(object value)
 		{
 			return value == null ? "" : value.ToString().Replace("'", "''");
 		}
@@ -49,7 +49,8 @@ namespace bill.dataAccess
 			try {rcjid = (int)prc.ExecuteScalar();}catch{}
 			int rcjRowNo=0;
 			System.Data.DataSet ds = new System.Data.DataSet();
-			OleDbDataAdapter da = new OleDbDataAdapter ("Select * from PrjRcjPrice where bDZCL=true",conn);
+			OleDbDataAdapter da = new OleDbDataAdapter ("Select * from PrjRcjPrice where bDZCL=true and PrjID=?",conn);
+			da.SelectCommand.Parameters.AddWithValue("@PrjID", prjid);
 			OleDbCommandBuilder cb = new OleDbCommandBuilder (da);
 			da.Fill(ds,"prjRcjPrice");
 
@@ -127,7 +128,8 @@ namespace bill.dataAccess
 				try {rcjid = (int)prc.ExecuteScalar();}catch{}
 				rcjRowNo=0;
 
-				da = new OleDbDataAdapter ("Select * from prjMajorRCJ where bDZCL=true",conn);
+				da = new OleDbDataAdapter ("Select * from prjMajorRCJ where bDZCL=true and PrjID=?",conn);
+				da.SelectCommand.Parameters.AddWithValue("@PrjID", prjid);
 				cb = new OleDbCommandBuilder (da);
 				da.Fill(ds,"prjMajorRCJ");
 

@@ -59,7 +59,6 @@ namespace bill.dataAccess
         private void ExecuteDZCL()
         {
             BillData bd = m_bd;
-            if (bd.MajorRCJTable.Rows.Count == 0) return;
 
             DataRow[] rs = bd.MajorRCJTable.Select(string.Format("{0}<>0 and bDZCL=true", "Price"));
             OleDbCommand cmd;
@@ -94,10 +93,15 @@ namespace bill.dataAccess
 
                 foreach (DataRow billrcj_r in rs)
                 {
+                    // Quotes are doubled for the DataTable filter.
                     string s = string.Format("{0}='{1}' and {2}='{3}' and {4}='{5}'",
-                        "Name", billrcj_r["MajorRCJName"], "SpecName", billrcj_r["MajorRCJDescription"], "Units", billrcj_r["MajorRCJUnits"]);
+                        "Name", FixRCJPriceHlp.EscapeFilter(billrcj_r["MajorRCJName"]),
+                        "SpecName", FixRCJPriceHlp.EscapeFilter(billrcj_r["MajorRCJDescription"]),
+                        "Units", FixRCJPriceHlp.EscapeFilter(billrcj_r["MajorRCJUnits"]));
                     string s2 = string.Format("{0}='{1}' and {2}='{3}' and {4}='{5}'",
-                        "MajorRCJName", billrcj_r["MajorRCJName"], "MajorRCJDescription", billrcj_r["MajorRCJDescription"], "MajorRCJUnits", billrcj_r["MajorRCJUnits"]);
+                        "MajorRCJName", FixRCJPriceHlp.EscapeFilter(billrcj_r["MajorRCJName"]),
+                        "MajorRCJDescription", FixRCJPriceHlp.EscapeFilter(billrcj_r["MajorRCJDescription"]),
+                        "MajorRCJUnits", FixRCJPriceHlp.EscapeFilter(billrcj_r["MajorRCJUnits"]));
                     if (al.IndexOf(s, 0, al.Count) != -1)
                     {
                         // A row is handled once per distinct name/spec/units key, so a later bill
@@ -177,7 +181,9 @@ namespace bill.dataAccess
             foreach (DataRow billrcj_r in rows)
             {
                 string s = string.Format("{0}='{1}' and {2}='{3}' and {4}='{5}'",
-                    "Name", billrcj_r["MajorRCJName"], "SpecName", billrcj_r["MajorRCJDescription"], "Units", billrcj_r["MajorRCJUnits"]);
+                    "Name", FixRCJPriceHlp.EscapeFilter(billrcj_r["MajorRCJName"]),
+                    "SpecName", FixRCJPriceHlp.EscapeFilter(billrcj_r["MajorRCJDescription"]),
+                    "Units", FixRCJPriceHlp.EscapeFilter(billrcj_r["MajorRCJUnits"]));
                 DataRow[] rs2;
                 rs2 = rcjprice_dt.Select(s, "");
                 if (rs2 != null && rs2.Length > 0)
@@ -207,9 +213,10 @@ namespace bill.dataAccess
             }
             catch(Exception e)
             {
-                // An error is only written to debug output, and the main-resource update below
-                // still runs with whatever rows were added.
+                // An error is written to debug output and passed on to the caller, so the
+                // main-resource update below does not run.
                 System.Diagnostics.Debug.Write(e);
+                throw;
             }
             finally
             {
@@ -239,9 +246,6 @@ namespace bill.dataAccess
             cmd.CommandText = string.Format("delete from prjMajorRCJ where prjid={0} and  billcode='' and bDZCL=false",prjid); 
             cmd.ExecuteNonQuery();
 
-            // With no source rows the method returns after the deletes, so ExecuteDZCL is not
-            // reached and old supplier rows stay.
-            if (bd.MajorRCJTable.Rows.Count == 0) return;
             // Only non-supplier rows with a non-zero price go to the price table; supplier rows
             // are handled in ExecuteDZCL.
             DataRow[] rs = bd.MajorRCJTable.Select(string.Format("{0}<>0 and bDZCL=false","Price"));

@@ -344,8 +344,7 @@ namespace bill.dataAccess.Tools
         }
 
         /// <summary>
-        /// Rebuilds one bill document under a given prefix. The connection stays open, and the
-        /// BillData is not disposed here.
+        /// Rebuilds one bill document under a given prefix. The connection stays open.
         /// </summary>
         public bool Execute(string prefix, int levels, string billdoc, string billcode)
         {
@@ -355,6 +354,7 @@ namespace bill.dataAccess.Tools
             bd.bUpdateHeadSum = false;
             bd.LoadFromZipString(billdoc);
             AddBillDataMB(prefix, levels, billcode, bd);
+            bd.Dispose();
 
             return true;
         }

@@ -165,8 +165,6 @@ namespace bill.dataAccess.Tools
 
             sql = string.Format("delete from prjRCJPrice where prjid={0}", m_prjid);
             ExecuteSQL(sql);
-
-            m_conn.Dispose();
         }
 
         public DataSet GetPrjMethodByID(int prjid, int level, string RowNum)

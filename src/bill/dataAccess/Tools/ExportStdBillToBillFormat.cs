@@ -97,12 +97,14 @@ namespace bill.dataAccess.Tools
 			string Character = "",name1,txt;
 			foreach (System.Data.DataRow dr in m_dr.GetChildRows("BillCharacterRelation"))
 			{
-				if (Character !="") Character +="; ";
 				txt =dr["CharacterValue"].ToString();
 				// An empty characteristic value is still printed as "name:" when the full code has
 				// 12 or more characters.
 				if ( "" != txt || sC9.Length>=12)
+				{
+					if (Character !="") Character +="; ";
 					Character += dr["CharacterName"].ToString()+":"+txt;
+				}
 			}
 			if ("" != Character.Trim()) SplitString(m_Characters, Character, charCount);
 
@@ -233,6 +235,8 @@ namespace bill.dataAccess.Tools
 						r2 = this[idx].PutDataToPage(pageRow, r2,false);
 						r2 ++;
 					}
+					// Steps back so r2 is the last row written rather than the next free one.
+					r2 --;
 				}
 				bFilled = true;
 				return r2;

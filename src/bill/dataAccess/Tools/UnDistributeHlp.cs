@@ -109,9 +109,14 @@ namespace bill.dataAccess.Tools
 						}
 					}
 				}
-				// All pages except the first are removed, leaving a single page.
+				// All pages except the first are removed, leaving a single page. The rows not moved
+				// (the repeated heads) are removed with their page.
 				for(int i = bd.PageTable.Rows.Count-1 ; i >0 ; i --)
+				{
+					foreach(System.Data.DataRow dr in bd.PageTable.Rows[i].GetChildRows("PageBillRelation"))
+						bd.BillTable.Rows.Remove(dr);
 					bd.PageTable.Rows.Remove(bd.PageTable.Rows[i]);
+				}
 				
 
 				// An empty row is added at the end of the merged page.
