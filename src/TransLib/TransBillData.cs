@@ -64,7 +64,7 @@ namespace TransLib
 		public void ImportBudgetData(DataSet ds)
 		{
 			string sql;
-			OleDbConnection conn;
+			OleDbConnection conn=null;
 			OleDbCommand cmd;
 			OleDbDataAdapter da;
 			DataSet xds;
@@ -330,6 +330,12 @@ namespace TransLib
 			catch(Exception e)
 			{
 				_XMLtext="导入数据异常：\n"+e.Message+"\n";
+			}
+			finally
+			{
+				// Closing the connection also closes a data reader left open on it.
+				if(conn!=null)
+					conn.Close();
 			}
 
 		}

@@ -1,6 +1,8 @@
 using System;
 using System.Data;
 using System.IO;
+using System.Runtime.InteropServices;
+using System.Text;
 using Mono.Data.Sqlite;
 
 namespace TransLib.Tests
@@ -37,6 +39,25 @@ namespace TransLib.Tests
 		{
 			DataRow[] rows = Query(file, sql).Select();
 			return string.Join(",", Array.ConvertAll(rows, r => r[0].ToString()));
+		}
+
+		[DllImport("libc")]
+		static extern int readlink(string path, byte[] buffer, int size);
+
+		/// <summary>
+		/// How many of this process's open files are the given file (read from Linux's /proc).
+		/// </summary>
+		public static int OpenHandles(string file)
+		{
+			int count = 0;
+			byte[] buffer = new byte[4096];
+			foreach (string fd in Directory.GetFileSystemEntries("/proc/self/fd"))
+			{
+				int length = readlink(fd, buffer, buffer.Length);
+				if (length > 0 && Encoding.UTF8.GetString(buffer, 0, length) == file)
+					count++;
+			}
+			return count;
 		}
 
 		public static DataTable Query(string file, string sql)

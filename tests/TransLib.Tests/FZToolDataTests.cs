@@ -12,13 +12,13 @@ namespace TransLib.Tests
 			return Db.Lay("FZTool", "insert into prjs(prjid,prjCode,prjName,prjArea,prjMethodMode) values"
 				+ "(1,'P-1','一号工程',100,0),(2,'P-2','二号工程',2500.5,1);"
 				+ "insert into Dtxm values(1,1,'1#楼',1),(2,7,'2#楼',2);"
-				+ "insert into prjBillData values(1,1,1,'A1','一号土建'),(2,21,7,'B1','土建'),(2,22,7,'B2','安装');"
+				+ "insert into prjBillData values(1,1,1,'A1','一号土建'),(2,21,7,'B1','土建'),(2,40022,7,'B2','安装');"
 				+ "insert into BillData(prjid,BillDataID,BillId,Code,BillName,Units,Amount,Price,bFx) values"
 				+ "(1,1,1,'010101001001','平整场地','m2',1,1,0),"
 				+ "(2,21,1,'010401001001','带形基础','m3',35.6,400,1),(2,21,2,'010403001001','矩形梁','m3',12.2,500,0),"
-				+ "(2,22,3,'030801001001','镀锌钢管','m',80,30,0);"
+				+ "(2,40022,40003,'030801001001','镀锌钢管','m',80,30,0);"
 				+ "insert into BillRCJ(prjid,BillDataID,BillId,BillRCJID,BillRCJName,BillRCJPrice,bZbrAdd) values"
-				+ "(2,21,1,1,'综合人工',80,1),(2,21,1,2,'商品砼',410,0),(2,22,3,3,'综合人工',80,1);"
+				+ "(2,21,1,1,'综合人工',80,1),(2,21,1,2,'商品砼',410,0),(2,40022,40003,3,'综合人工',80,1);"
 				+ "insert into MajorRCJInfoData(prjid,BillDataID,BillId,MajorRCJInfoID,MajorRCJName,MajorRCJUnits,Price,bDZCL)"
 				+ " values(2,21,1,1,'商品砼','m3',410,0);"
 				+ "insert into WorkInfoData values(2,21,2,1,'浇捣','养护');"
@@ -52,7 +52,9 @@ namespace TransLib.Tests
 			Assert.Equal("砼强度", Assert.Single(foundation.GetChildRows("BillCharacterRelation"))["CharacterName"]);
 			Assert.Equal("浇捣", Assert.Single(civil.BillTable.Select("BillId=2")[0].GetChildRows("BillWorkInfoRelation"))["WorkContent"]);
 			Assert.Equal(new object[] { true, false }, System.Array.ConvertAll(civil.BillRCJ.Select("BillId=1", "BillRCJID"), r => r["bZbrAdd"]));
-			Assert.Equal("镀锌钢管", Assert.Single(Doc(pd, 22).BillTable.Select())["BillName"]);
+			DataRow pipe = Assert.Single(Doc(pd, 40022).BillTable.Select());
+			Assert.Equal(new object[] { 40003, "镀锌钢管" }, new object[] { pipe["BillId"], pipe["BillName"] });
+			Assert.Equal("综合人工", Assert.Single(Doc(pd, 40022).BillRCJ.Select())["BillRCJName"]);
 		}
 
 		[Fact]

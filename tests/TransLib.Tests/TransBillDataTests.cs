@@ -88,11 +88,13 @@ namespace TransLib.Tests
 		}
 
 		[Fact]
-		public void AnUnknownManagementNodeEndsUpAsErrorTextInXMLtext()
+		public void AnUnknownManagementNodeEndsUpAsErrorTextInXMLtextAndTheConnectionIsClosed()
 		{
-			TransBillData t = Trans(Tender(0), "M7");
+			string file = Tender(0);
+			TransBillData t = Trans(file, "M7");
 			Assert.StartsWith("导入数据异常", t.XMLtext);
 			Assert.Contains("生成数据异常", t.XMLtext);
+			Assert.Equal(0, Db.OpenHandles(file));
 		}
 
 		[Fact]

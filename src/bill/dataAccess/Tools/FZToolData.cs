@@ -181,6 +181,7 @@ namespace bill.dataAccess.Tools
 			catch(Exception t)
 			{
 				Console.Write(t.Message);
+				if(!this.Tables.Contains("prjs"))this.Tables.Add("prjs");
 			}
 			finally
 			{
@@ -229,8 +230,7 @@ namespace bill.dataAccess.Tools
 				try
 				{
 					OleDbDataAdapter da = new OleDbDataAdapter(sqlSel,Conn);
-					// A table that fails to load is only logged. The result is then false, but
-					// Load ignores it, and BuildRelations will fail on the missing table.
+					// A table that fails to load is logged, and the result is then false.
 					da.Fill(this,this._TablesName[i]);
 					LoadedTableCount ++;
 				}
@@ -297,8 +297,7 @@ namespace bill.dataAccess.Tools
 			int[] prjIDs = new int[this.TbPrjs.Rows.Count];
 			for(int i = 0 ; i < prjIDs.GetLength(0) ; i++)
 			{
-				// Convert.ToInt16 throws on any ID above 32767, even though the array is int.
-				prjIDs[i] = Convert.ToInt16( TbPrjs.Rows[i][FIELD_PRJID] );
+				prjIDs[i] = Convert.ToInt32( TbPrjs.Rows[i][FIELD_PRJID] );
 			}
 			return prjIDs;
 		}
@@ -359,7 +358,7 @@ namespace bill.dataAccess.Tools
 				if(prjID != NONEPRJID)this.PrjID = prjID;
 				this.Open();
 				//表打开
-				this.LoadTables();
+				if(!this.LoadTables())throw new DataException("加载工程数据表失败");
 				//加载关系
 				this.BuildRelations();
 						
@@ -443,7 +442,7 @@ namespace bill.dataAccess.Tools
 				tdr["BillDataName"] = dr["BillDataName"];
 				// Each section's items, resources, materials, work content and characteristics are
 				// serialized into one XML document stored in BillDataDoc.
-				tdr["BillDataDoc"] = GetBillDataDoc( Convert.ToInt16 (dr[FIELD_PRJBILLID] ));
+				tdr["BillDataDoc"] = GetBillDataDoc( Convert.ToInt32 (dr[FIELD_PRJBILLID] ));
 
 				if(ddrs.GetLength(0) == 0)
 					DstPd.prjBillData.Rows.Add(tdr);
@@ -488,7 +487,7 @@ namespace bill.dataAccess.Tools
 				tdr["PageId"]=pageid;
 				// The child rows for an item are added before the item row itself. The item row is
 				// added last, after its four child copies.
-				int billid = Convert.ToInt16(tdr[FIELD_BILLID]);
+				int billid = Convert.ToInt32(tdr[FIELD_BILLID]);
 				//以下装入人材机
 				this.ToBillRCJ(BillDataID ,billid, bd);
 				//以下是主要材料
