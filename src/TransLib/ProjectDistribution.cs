@@ -379,7 +379,6 @@ namespace TransLib
 				PrjData pd = GetPrjData(prjid);
 				if(pd == null)
 					return false;
-				string d= pd.GetXml();
 				pd.WriteXml(dst,XmlWriteMode.WriteSchema);
 				return true;
 			}
@@ -820,7 +819,7 @@ namespace TransLib
 									// The page counter restarts at 1 whenever the level-1 node
 									// changes, and again whenever the level-2 node changes, in
 									// which case the sheet counter also goes up.
-									if(nLevel1 ==null || (nLevel1 !=null && (object )nLevel1!=(object)temp) )
+									if(nLevel1 ==null || (nLevel1 !=null && nLevel1!=temp) )
 									{
 										nLevel1 = temp;
 										page = 1;
@@ -828,7 +827,7 @@ namespace TransLib
 								}
 								if(temp.Level == 2)
 								{
-									if(nLevel2 ==null || (nLevel2 !=null && (object )nLevel2.Row!=(object)temp.Row) )
+									if(nLevel2 ==null || (nLevel2 !=null && nLevel2.Row!=temp.Row) )
 									{
 										nLevel2 = temp;
 										totalSheetcount ++;
@@ -855,7 +854,7 @@ namespace TransLib
 							while(rowcount <= 29
 								&& node != null)
 							{
-								if((object)node.parentNode == (object)parent)
+								if(node.parentNode == parent)
 								{
 									nPageShowed =  node.PutDataToPage(drPageInfo,++nPageShowed,false);
 									node.bFilled = true;
@@ -915,12 +914,12 @@ namespace TransLib
 					}
 					finally
 					{
-						if (newBillData != null) ((IDisposable)newBillData).Dispose();
+						if (newBillData != null) newBillData.Dispose();
 					}
 				}
 				finally
 				{
-					if (bd != null) ((IDisposable)bd).Dispose();
+					if (bd != null) bd.Dispose();
 				}
 				return true;
 			}
@@ -1019,10 +1018,10 @@ namespace TransLib
 				}
 				int indexofnode = node.parentNode.indexof(node);
 				int childrowcount = node.RowCount;
-				if(lastNode !=null && (object)lastNode.Row == (object)node.Row)
+				if(lastNode !=null && lastNode.Row == node.Row)
 					childrowcount = 1;
 				int parentRowCount = node.ParentRowCount;
-				if(lastNode!=null && (object)lastNode.Row ==(object)node.Row)
+				if(lastNode!=null && lastNode.Row ==node.Row)
 					parentRowCount = node.Level - 1;
 
 				// A node whose own rows, plus its parents' rows, plus its children's rows exceed a

@@ -352,7 +352,7 @@ namespace TransLib
 			// The resulting exception is caught at the end and appended to the import message.
 			ImportBudgetData(ds);
 			DataTable dt;
-			DataRow dr,dr1,newdr;
+			DataRow dr,newdr;
 
 			
 			try
@@ -568,7 +568,6 @@ namespace TransLib
 						billds.BillRCJ.Rows.Add(newrdr);
 						newrdr["BillID"]=iBillID;
 						sCode=rdr["bali_EnCode"].ToString();
-						if(!sCode.StartsWith("01")&&(!sCode.StartsWith("02"))&&(!sCode.StartsWith("03"))){}
 						newrdr["BillRCJCode"]=sCode;
 						
 						newrdr["BillRCJName"]=rdr["bali_Name"];
@@ -578,7 +577,7 @@ namespace TransLib
 							name=rdr["bali_Spec"].ToString();
 							// Removes embedded NUL characters that come in with the stored spec
 							// text.
-							name=name.ToString().Replace("\0","");
+							name=name.Replace("\0","");
 						}
 						newrdr["BillRCJSpecName"]=name;
 						newrdr["BillRCJUnits"]=rdr["bali_Unit"];
@@ -630,7 +629,6 @@ namespace TransLib
 								billds.MajorRCJTable.Rows.Add(newdr1);
 								newdr1["BillID"]=iBillID;
 								sCode=rdr["bali_EnCode"].ToString();
-								if(!sCode.StartsWith("01")&&(!sCode.StartsWith("02"))&&(!sCode.StartsWith("03"))){}
 								newdr1["MajorRCJCode"]=sCode;
 								newdr1["MajorRCJName"]=rdr["bali_Name"];
 								newdr1["MajorRCJDescription"]=rdr["bali_Spec"];
@@ -665,7 +663,7 @@ namespace TransLib
 						if(drTmp["blfx_Spec"]!=System.Convert.DBNull)
 						{
 							name=drTmp["blfx_Spec"].ToString();
-							name=name.ToString().Replace("\0","");
+							name=name.Replace("\0","");
 						}
 						newrdr2["BillRCJSpecName"]=name;
 						newrdr2["BillRCJUnits"]=drTmp["blfx_Unit"];
@@ -716,8 +714,6 @@ namespace TransLib
 						case 0://TaskType is null, it is Bill
 							newdr["Units"]=1;
 							newdr["BillDescription"]="";
-							//取得子分部
-							DataRow[] branchBill=drtmp.GetChildRows("分部-子分部");
 							break;
 						case 1://专业措施
 							newdr["Units"]=2;

@@ -289,7 +289,7 @@ namespace bill.dataAccess.Tools
             get
             {
                 int l = 0;
-                BillNode n = (BillNode)this;
+                BillNode n = this;
                 while (n.parentNode != null)
                 {
                     l++;
@@ -320,7 +320,6 @@ namespace bill.dataAccess.Tools
                 // the parent text. A later sibling adds only 1 line, for the parent's first line
                 // repeated.
                 int i = 0;
-                BillNode bn = this.parentNode;
                 if (this.parentNode != null)
                 {
                     if (this.parentNode.indexof(this) == 0)

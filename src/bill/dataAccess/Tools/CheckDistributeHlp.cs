@@ -43,7 +43,6 @@ namespace bill.dataAccess.Tools
                     string billdatacode = dr["BillDataCode"].ToString();
                     string sql = "select count(*) from prjmethod where prjid={0} and billcode=? and bvaluemx=true and {1}='{2}'";
                     sql = string.Format(sql, m_prjid, "Attrib", "自动模板");
-                    OleDbCommand cmdx = new OleDbCommand(sql, m_conn);
                     int methodNum = ConvertType.Convert2Int(dh.ExecuteScalar(sql, billdatacode));
                     if (methodNum != billCount)//没有提取模板
                     {
@@ -99,7 +98,6 @@ namespace bill.dataAccess.Tools
                     string billdatacode = dr["BillDataCode"].ToString();
                     string sql = "select count(*) from prjmethod where prjid={0} and billcode=? and bvaluemx=true and {1}='{2}'";
                     sql = string.Format(sql, m_prjid, "Attrib", "自动模板");
-                    OleDbCommand cmdx = new OleDbCommand(sql, m_conn);
                     int methodNum = ConvertType.Convert2Int(dh.ExecuteScalar(sql, billdatacode));
                     if (methodNum != billCount)//没有提取模板
                     {

@@ -88,7 +88,6 @@ namespace bill.dataAccess.Tools
 					for(int k = 1; k < delrs.Length ; k ++)
 					{
 						System.Data.DataRow dr = delrs[k];
-						string billunit = dr["Units"].ToString() ;
 						if(k == 1)//页头取分部名称+页码
 						{
 							{
