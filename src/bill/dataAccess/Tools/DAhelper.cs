@@ -97,8 +97,7 @@ namespace bill.dataAccess.Tools
         public DataTable ExecuteDataTable(string sql)
         {
             DataSet ds = new DataSet();
-            OleDbConnection cn = m_conn;
-            OleDbDataAdapter ada = new OleDbDataAdapter(sql, cn);
+            OleDbDataAdapter ada = new OleDbDataAdapter(sql, m_conn);
             ada.Fill(ds);
             ada.Dispose();
             return ds.Tables[0];
@@ -169,40 +168,39 @@ namespace bill.dataAccess.Tools
 
         public DataSet GetPrjMethodByID(int prjid, int level, string RowNum)
         {
-            DataSet DataSet = new DataSet();
-            OleDbConnection conn = m_conn;
+            DataSet ds = new DataSet();
             // Adds a trailing dot so only descendants of RowNum match, not siblings that share its
             // leading digits. An empty RowNum matches every row at the level.
             if (RowNum != "")
                 RowNum += ".";
             string strSelCmd = string.Format("select * from prjMethod where prjid={0}  and Levels={1} and RowNum like ? order by prjMethodid", prjid, level);
-            OleDbDataAdapter da = new OleDbDataAdapter(strSelCmd, conn);
+            OleDbDataAdapter da = new OleDbDataAdapter(strSelCmd, m_conn);
             da.SelectCommand.Parameters.AddWithValue("?", RowNum + "%");
-            da.Fill(DataSet, "PrjMethod");
+            da.Fill(ds, "PrjMethod");
             da.Dispose();
-            return DataSet;
+            return ds;
         }
 
         /// <summary>
         /// Returns the table-wide maximum plus 1, or 1 for an empty table. It is not tied to any
         /// project, and it does not reserve the id.
         /// </summary>
-        public int GetMaxID(OleDbConnection ocnnUser, string tableName, string fieldName)
+        public int GetMaxID(OleDbConnection conn, string tableName, string fieldName)
         {
-            OleDbDataAdapter olddaUserID;
+            OleDbDataAdapter daMaxID;
             string oleSql;
-            DataSet oldsUserID = new DataSet();
+            DataSet dsMaxID = new DataSet();
 
             oleSql = "select max(" + fieldName + ") as MaxID from " + tableName;
 
-            olddaUserID = new OleDbDataAdapter(oleSql, ocnnUser);
-            olddaUserID.Fill(oldsUserID, "MaxID");
+            daMaxID = new OleDbDataAdapter(oleSql, conn);
+            daMaxID.Fill(dsMaxID, "MaxID");
             int retvalue;
-            if ((oldsUserID.Tables["MaxID"].DefaultView.Count != 0) && !(oldsUserID.Tables["MaxID"].Rows[0]["MaxID"] is DBNull))
-                retvalue = 1 + System.Convert.ToInt32(oldsUserID.Tables["MaxID"].Rows[0]["MaxID"].ToString());
+            if ((dsMaxID.Tables["MaxID"].DefaultView.Count != 0) && !(dsMaxID.Tables["MaxID"].Rows[0]["MaxID"] is DBNull))
+                retvalue = 1 + System.Convert.ToInt32(dsMaxID.Tables["MaxID"].Rows[0]["MaxID"].ToString());
             else
                 retvalue = 1;
-            olddaUserID.Dispose();
+            daMaxID.Dispose();
             return retvalue;
         }
 

@@ -214,16 +214,15 @@ namespace bill.dataAccess.Tools
 
 		public override int PutDataToPage(System.Data.DataRow pageRow, int startRow, bool withParent)
 		{
-			System.Data.DataRow[] piaceRows = pageRow.GetChildRows("PageBillRelation");
+			System.Data.DataRow[] pageBillRows = pageRow.GetChildRows("PageBillRelation");
 			
 			// r is the last row used; the parent chain is written first and returns its last row.
 			int r = startRow-1;
 			if (withParent && Level >1)
 				r = parentNode.PutDataToPage(pageRow, startRow, withParent);
 
-			int r1,r2;
-			r2 = r1 =++r;
-			System.Data.DataRow pirow = piaceRows[r2];
+			int r2 =++r;
+			System.Data.DataRow pirow = pageBillRows[r2];
 			// Nodes without data act as containers: only their children are written, and only when
 			// bMiniBlock is set.
 			if (m_dr ==null)
@@ -265,7 +264,7 @@ namespace bill.dataAccess.Tools
 			{
 				for (int i =0; i< RowCount; i ++)
 				{
-					pirow = piaceRows[r2];
+					pirow = pageBillRows[r2];
 					if (i <m_sl.Count )
 						pirow["BillName"] = m_sl[i];
 					if (i <  m_Characters.Count)
@@ -337,15 +336,14 @@ namespace bill.dataAccess.Tools
 
 		public override int PutDataToPage(System.Data.DataRow pageRow, int startRow, bool withParent)
 		{
-			System.Data.DataRow[] piaceRows = pageRow.GetChildRows("PageBillRelation");
+			System.Data.DataRow[] pageBillRows = pageRow.GetChildRows("PageBillRelation");
 			
 			int r = startRow-1;
 			if (withParent && Level >1)
 				r = parentNode.PutDataToPage(pageRow, startRow, withParent);
 
-			int r1,r2;
-			r2 = r1 =++r;
-			System.Data.DataRow pirow = piaceRows[r2];
+			int r2 =++r;
+			System.Data.DataRow pirow = pageBillRows[r2];
 			BillData.DeepCopyBillData(m_dr,pirow);
 			String tt ="";
 			if (m_sl.Count >0)tt = m_sl[0].ToString();
@@ -355,7 +353,7 @@ namespace bill.dataAccess.Tools
 			pirow["BillName"] =  tt;
 			for (int i =0; i< RowCount; i ++)
 			{
-				pirow = piaceRows[r2];
+				pirow = pageBillRows[r2];
 				if (i < m_sl.Count )
 					pirow["BillName"] = m_sl[i];
 				if (i <  m_Memos.Count)
@@ -402,10 +400,9 @@ namespace bill.dataAccess.Tools
 		public void  FixAll(int prjid)
 		{
 			//非子项行的级别设为1
-			OleDbConnection cn = sysConn;
 			// Rows with an empty RowNum or with a dot in it are left unchanged.
 			string sql = "update prjmethod set levels=1 where (not (rownum like '%.%' or rownum ='')) and prjid="+prjid.ToString();
-			OleDbCommand cm = new OleDbCommand(sql,cn);
+			OleDbCommand cm = new OleDbCommand(sql,sysConn);
 			cm.ExecuteNonQuery();
 			cm.Dispose();
 
