@@ -1,9 +1,7 @@
 using System;
 using System.Data; 
-using System.Security.Cryptography;
 
 using System.Data.OleDb;
-using bill.dataAccess;
 
 using Bill.Common.Data;
 
@@ -71,7 +69,7 @@ namespace bill.dataAccess.Tools
 				int[] prjids = GetPrjIDs();
 				// With a single project, or several and no ID chosen, the first one is used. With
 				// no projects, indexing prjids[0] throws.
-				if(prjids.GetLength(0)==1 ||(prjids.GetLength(0)>1 && _PrjID==0))return prjids[0];
+				if(prjids.GetLength(0)==1 ||(prjids.GetLength(0)>1 && _PrjID==NONEPRJID))return prjids[0];
 				else return _PrjID;
 			}
 			set
@@ -326,7 +324,7 @@ namespace bill.dataAccess.Tools
 					this._Conn = null;
 				}
 			
-				this._PrjID = 0;
+				this._PrjID = NONEPRJID;
 				this._DstPd = null;
 				this.Relations.Clear();
 
@@ -491,7 +489,7 @@ namespace bill.dataAccess.Tools
 				//以下装入人材机
 				this.ToBillRCJ(BillDataID ,billid, bd);
 				//以下是主要材料
-				this.ToMarjorRCJ(BillDataID , billid, bd);
+				this.ToMajorRCJ(BillDataID , billid, bd);
 				//以下是工作内容
 				this.ToWorkInfo(BillDataID , billid, bd);
 				//以下是工作特征
@@ -526,7 +524,7 @@ namespace bill.dataAccess.Tools
 			}
 		}
 
-		private void ToMarjorRCJ(int BillDataID ,int BillID , BillData bd)
+		private void ToMajorRCJ(int BillDataID ,int BillID , BillData bd)
 		{
 			string filter = "BillDataID ="+BillDataID+" and BillId = "+BillID;
 			System.Data.DataRow[] drs = this.TbMajorRCJ.Select(filter);
