@@ -33,6 +33,16 @@ namespace TransLib.Tests
 			return bd;
 		}
 
+		/// <summary>
+		/// The bill document stored, as plain XML, in the prjBillData row with the given BillDataID.
+		/// </summary>
+		public static BillData Stored(DataTable prjBill, int billDataId)
+		{
+			BillData bd = new BillData();
+			bd.XmlData = (string)prjBill.Select("BillDataID=" + billDataId)[0]["BillDataDoc"];
+			return bd;
+		}
+
 		public static DataRow Add(DataTable t, params object[] values)
 		{
 			DataRow r = t.NewRow();

@@ -26,13 +26,6 @@ namespace TransLib.Tests
 				old.XmlData, Libs.do_ZipStr(current.XmlData)));
 		}
 
-		static BillData Doc(DataTable prjBill, int billDataId)
-		{
-			BillData bd = new BillData();
-			bd.XmlData = (string)prjBill.Select("BillDataID=" + billDataId)[0]["BillDataDoc"];
-			return bd;
-		}
-
 		[Fact]
 		public void TheTenderFileHoldsTheProjectWithItsBillsNormalized()
 		{
@@ -52,10 +45,10 @@ namespace TransLib.Tests
 			Assert.Equal("单价", Assert.Single(ds.Tables["PrjInfo"].Select())["PrjPactMode"]);
 			Assert.Equal("1#楼", Assert.Single(ds.Tables["Dtxm"].Select())["DtxmName"]);
 
-			BillData converted = Doc(ds.Tables["PrjBill"], 1);
+			BillData converted = Docs.Stored(ds.Tables["PrjBill"], 1);
 			Assert.Equal(2, converted.BillDataProperty.Rows[0]["BillFileVersion"]);
 			Assert.Equal(true, converted.BillTable.Rows[0]["bNeedFx"]);
-			Assert.Equal("镀锌钢管", Doc(ds.Tables["PrjBill"], 2).BillTable.Rows[0]["BillName"]);
+			Assert.Equal("镀锌钢管", Docs.Stored(ds.Tables["PrjBill"], 2).BillTable.Rows[0]["BillName"]);
 
 			string rownums = string.Join(",", System.Array.ConvertAll(ds.Tables["PrjMethod"].Select("", "RowNum"), r => r["RowNum"]));
 			Assert.Equal("1,1.1,1.1.1", rownums);

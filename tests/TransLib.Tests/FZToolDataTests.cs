@@ -25,13 +25,6 @@ namespace TransLib.Tests
 				+ "insert into CharacterData values(2,21,1,1,'砼强度','C30'),(2,21,2,1,'部位','梁');");
 		}
 
-		static BillData Doc(PrjData pd, int billDataId)
-		{
-			BillData bd = new BillData();
-			bd.XmlData = (string)pd.prjBillData.Select("BillDataID=" + billDataId)[0]["BillDataDoc"];
-			return bd;
-		}
-
 		[Fact]
 		public void LoadCopiesTheChosenProjectIntoPrjData()
 		{
@@ -43,7 +36,7 @@ namespace TransLib.Tests
 			Assert.Equal("2#楼", Assert.Single(pd.Dtxm.Select())["DtxmName"]);
 			Assert.Equal(2, pd.prjBillData.Rows.Count);
 
-			BillData civil = Doc(pd, 21);
+			BillData civil = Docs.Stored(pd.prjBillData, 21);
 			Assert.Equal(new object[] { 1, 1 }, new object[] { civil.PageTable.Rows.Count, civil.PageTable.Rows[0]["PageId"] });
 			Assert.Equal(2, civil.BillTable.Select("PageId=1").Length);
 			DataRow foundation = civil.BillTable.Select("BillId=1")[0];
@@ -52,9 +45,9 @@ namespace TransLib.Tests
 			Assert.Equal("砼强度", Assert.Single(foundation.GetChildRows("BillCharacterRelation"))["CharacterName"]);
 			Assert.Equal("浇捣", Assert.Single(civil.BillTable.Select("BillId=2")[0].GetChildRows("BillWorkInfoRelation"))["WorkContent"]);
 			Assert.Equal(new object[] { true, false }, System.Array.ConvertAll(civil.BillRCJ.Select("BillId=1", "BillRCJID"), r => r["bZbrAdd"]));
-			DataRow pipe = Assert.Single(Doc(pd, 40022).BillTable.Select());
+			DataRow pipe = Assert.Single(Docs.Stored(pd.prjBillData, 40022).BillTable.Select());
 			Assert.Equal(new object[] { 40003, "镀锌钢管" }, new object[] { pipe["BillId"], pipe["BillName"] });
-			Assert.Equal("综合人工", Assert.Single(Doc(pd, 40022).BillRCJ.Select())["BillRCJName"]);
+			Assert.Equal("综合人工", Assert.Single(Docs.Stored(pd.prjBillData, 40022).BillRCJ.Select())["BillRCJName"]);
 		}
 
 		[Fact]
